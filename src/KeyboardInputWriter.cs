@@ -1,0 +1,117 @@
+/*
+ * Sends keyboard input to the foreground application through SendInput. Text goes as Unicode
+ * characters (KEYEVENTF_UNICODE), so any character arrives whatever the keyboard layout; the
+ * append key and the keypad's Backspace, Enter and Escape go as virtual-key presses.
+ * ApiRequestProcessor owns one for keypad actions and member-card JSON, and ScanCodeInputWriter
+ * shares its helpers.
+ */
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+
+namespace ScanReceiver
+{
+    public sealed class KeyboardInputWriter
+    {
+        /// <summary>
+        /// Types the text as Unicode characters in one SendInput call, then presses the append key
+        /// (nothing for AppendKey.None).
+        /// </summary>
+        public void WriteTextUnicodeOnly(string text, AppendKey appendKey)
+        {
+            SendRawText(text);
+            var appendVirtualKey = GetAppendVirtualKey(appendKey);
+            if (appendVirtualKey != 0)
+            {
+                Send(VirtualKey(appendVirtualKey, keyUp: false), VirtualKey(appendVirtualKey, keyUp: true));
+            }
+        }
+
+        /// <summary>Types the text as given, with no key after it; empty text sends nothing.</summary>
+        public void SendRawText(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return;
+            }
+
+            var inputs = new List<NativeMethods.INPUT>(text.Length * 2);
+            foreach (var unit in text)
+            {
+                inputs.Add(UnicodeUnit(unit, keyUp: false));
+                inputs.Add(UnicodeUnit(unit, keyUp: true));
+            }
+
+            Send(inputs.ToArray());
+        }
+
+        public void SendBackspace()
+        {
+            Send(VirtualKey(NativeMethods.VK_BACK, keyUp: false), VirtualKey(NativeMethods.VK_BACK, keyUp: true));
+        }
+
+        public void SendEnter()
+        {
+            Send(VirtualKey(NativeMethods.VK_RETURN, keyUp: false), VirtualKey(NativeMethods.VK_RETURN, keyUp: true));
+        }
+
+        public void SendEscape()
+        {
+            Send(VirtualKey(NativeMethods.VK_ESCAPE, keyUp: false), VirtualKey(NativeMethods.VK_ESCAPE, keyUp: true));
+        }
+
+        /// <summary>The virtual key pressed after the text, or 0 for AppendKey.None.</summary>
+        internal static ushort GetAppendVirtualKey(AppendKey appendKey)
+        {
+            return appendKey switch
+            {
+                AppendKey.Enter => NativeMethods.VK_RETURN,
+                AppendKey.Tab => NativeMethods.VK_TAB,
+                AppendKey.Space => NativeMethods.VK_SPACE,
+                _ => 0
+            };
+        }
+
+        internal static NativeMethods.INPUT VirtualKey(ushort virtualKey, bool keyUp)
+        {
+            return KeyInput(virtualKey, 0, keyUp ? NativeMethods.KEYEVENTF_KEYUP : 0);
+        }
+
+        /// <summary>One UTF-16 unit; a character outside the BMP is sent as its two surrogates.</summary>
+        internal static NativeMethods.INPUT UnicodeUnit(char unit, bool keyUp)
+        {
+            return KeyInput(0, unit, NativeMethods.KEYEVENTF_UNICODE | (keyUp ? NativeMethods.KEYEVENTF_KEYUP : 0));
+        }
+
+        internal static NativeMethods.INPUT KeyInput(ushort virtualKey, ushort scanCode, uint flags)
+        {
+            return new NativeMethods.INPUT
+            {
+                type = NativeMethods.INPUT_KEYBOARD,
+                U = new NativeMethods.InputUnion
+                {
+                    ki = new NativeMethods.KEYBDINPUT
+                    {
+                        wVk = virtualKey,
+                        wScan = scanCode,
+                        dwFlags = flags
+                    }
+                }
+            };
+        }
+
+        /// <summary>
+        /// Sends the events in one call; SendInput inserting fewer than all of them (blocked by
+        /// another thread or by UIPI) throws with the Win32 error.
+        /// </summary>
+        internal static void Send(params NativeMethods.INPUT[] inputs)
+        {
+            var sent = NativeMethods.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf(typeof(NativeMethods.INPUT)));
+            if (sent != inputs.Length)
+            {
+                throw new Win32Exception(Marshal.GetLastWin32Error(), "SendInput failed");
+            }
+        }
+    }
+}
