@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the receiver and starts it under Mono on a new Xvfb display (default :99) with two
-# 1280x800 screens joined by Xinerama, the Windows-desktop and netsh stand-ins in place.
+# 1280x800 screens joined by Xinerama, a window manager (openbox) and a system tray (trayer) for
+# hiding to the tray, and the Windows-desktop and netsh stand-ins in place.
 # Typed keys go to the key log ($SCANRECEIVER_KEYLOG, default /tmp/scanreceiver-keys.log).
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -8,6 +9,9 @@ bash scripts/build.sh
 export DISPLAY="${DISPLAY_NUMBER:-:99}"
 if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
   Xvfb "$DISPLAY" +xinerama -screen 0 1280x800x24 -screen 1 1280x800x24 >/dev/null 2>&1 &
+  sleep 1
+  openbox >/dev/null 2>&1 &
+  trayer --edge bottom --align right --widthtype request --height 24 >/dev/null 2>&1 &
   sleep 1
 fi
 export SCANRECEIVER_KEYLOG="${SCANRECEIVER_KEYLOG:-/tmp/scanreceiver-keys.log}"
