@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the receiver and starts it under Mono on a new Xvfb display (default :99) with two
-# 1280x800 screens joined by Xinerama, a window manager (openbox) and a system tray (trayer) for
+# 1920x1080 screens joined by Xinerama, a window manager (openbox) and a system tray (trayer) for
 # hiding to the tray, and the Windows-desktop and netsh stand-ins in place.
 # Typed keys go to the key log ($SCANRECEIVER_KEYLOG, default /tmp/scanreceiver-keys.log).
 set -euo pipefail
@@ -8,7 +8,7 @@ cd "$(dirname "$0")/.."
 bash scripts/build.sh
 export DISPLAY="${DISPLAY_NUMBER:-:99}"
 if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
-  Xvfb "$DISPLAY" +xinerama -screen 0 1280x800x24 -screen 1 1280x800x24 >/dev/null 2>&1 &
+  Xvfb "$DISPLAY" +xinerama -screen 0 1920x1080x24 -screen 1 1920x1080x24 >/dev/null 2>&1 &
   sleep 1
   openbox >/dev/null 2>&1 &
   trayer --edge bottom --align right --widthtype request --height 24 >/dev/null 2>&1 &
@@ -16,4 +16,8 @@ if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
 fi
 export SCANRECEIVER_KEYLOG="${SCANRECEIVER_KEYLOG:-/tmp/scanreceiver-keys.log}"
 export PATH="$PWD/stubs/netsh:$PATH"
-exec mono src/bin/Debug/net48/ScanReceiver.exe
+# Lets typed keys reach text boxes without an input method under Xvfb.
+export MONO_WINFORMS_XIM_STYLE=disabled
+# Relative paths (the default signature folder is a Windows path) resolve in the build output.
+cd src/bin/Debug/net48
+exec mono ScanReceiver.exe

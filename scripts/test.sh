@@ -9,5 +9,6 @@ runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 home=$(mktemp -d)
 export SCANRECEIVER_KEYLOG="$home/keys.log"
 export PATH="$PWD/stubs/netsh:$PATH"
-HOME="$home" xvfb-run -a -s "+xinerama -screen 0 1280x800x24 -screen 1 1280x800x24" \
+export MONO_WINFORMS_XIM_STYLE=disabled
+HOME="$home" xvfb-run -a -s "+xinerama -screen 0 1920x1080x24 -screen 1 1920x1080x24" \
   mono "$runner" tests/ScanReceiver.Tests/bin/Debug/net48/ScanReceiver.Tests.dll -noshadow -parallel none "$@"
