@@ -6,7 +6,8 @@
  *
  * The desktop is the X display named by DISPLAY:
  *   - a window handle (HWND) is an X window id; top-level windows are the children of the root
- *     window, enumerated top of the stacking order first, as EnumWindows does;
+ *     window (under a window manager, the client windows, marked with WM_STATE, in its frames),
+ *     enumerated top of the stacking order first, as EnumWindows does;
  *   - title from _NET_WM_NAME (UTF-8), else WM_NAME; class from WM_CLASS (its class part);
  *     owning process id from the X-Resource extension, else _NET_WM_PID; visibility from the map
  *     state; bounds from the geometry translated to root coordinates; WS_POPUP for override-
@@ -144,7 +145,7 @@ static Window g_root;
 static int g_xerror;
 static XErrorHandler g_prev_handler;
 static int g_have_xres;
-static Atom a_net_wm_name, a_utf8_string, a_net_wm_pid, a_net_wm_window_type, a_type_normal;
+static Atom a_net_wm_name, a_utf8_string, a_net_wm_pid, a_net_wm_window_type, a_type_normal, a_wm_state;
 
 static int on_x_error(Display *d, XErrorEvent *e)
 {
@@ -177,6 +178,7 @@ static int x_lock(void)
         a_net_wm_pid = XInternAtom(g_dpy, "_NET_WM_PID", False);
         a_net_wm_window_type = XInternAtom(g_dpy, "_NET_WM_WINDOW_TYPE", False);
         a_type_normal = XInternAtom(g_dpy, "_NET_WM_WINDOW_TYPE_NORMAL", False);
+        a_wm_state = XInternAtom(g_dpy, "WM_STATE", False);
         int ev, err, major, minor;
         g_have_xres = XResQueryExtension(g_dpy, &ev, &err) && XResQueryVersion(g_dpy, &major, &minor) &&
             (major > 1 || (major == 1 && minor >= 2));
@@ -245,6 +247,49 @@ static Window *get_children(Window w, unsigned int *count)
         return NULL;
     }
     return children;
+}
+
+static int has_wm_state(Window w)
+{
+    Atom type = None;
+    int format;
+    unsigned long items, after;
+    unsigned char *data = NULL;
+    int found = XGetWindowProperty(g_dpy, w, a_wm_state, 0, 0, False, AnyPropertyType, &type, &format, &items,
+        &after, &data) == Success && type != None;
+    if (data)
+        XFree(data);
+    return found;
+}
+
+static Window find_client(Window w, int depth)
+{
+    if (has_wm_state(w))
+        return w;
+    if (depth >= 4)
+        return 0;
+    unsigned int count = 0;
+    Window *children = get_children(w, &count), found = 0;
+    for (unsigned int i = count; i-- > 0 && !found;)
+        found = find_client(children[i], depth + 1);
+    if (children)
+        XFree(children);
+    return found;
+}
+
+/* A window manager puts each application window (the client, marked with WM_STATE) into a frame
+   of its own, a child of the root. The client stands for its frame as the top-level window, as
+   an application's window does on Windows; a root child with no client (no window manager, or
+   an override-redirect popup) is its own top-level window. */
+static Window top_level_of(Window root_child)
+{
+    Window client = find_client(root_child, 0);
+    return client ? client : root_child;
+}
+
+static int is_top_level(Window w)
+{
+    return get_parent(w) == g_root || has_wm_state(w);
 }
 
 static void latin1_to_utf8(const unsigned char *in, size_t length, char **out)
@@ -458,7 +503,7 @@ static BOOL enumerate(Window parent, int recursive, WNDENUMPROC callback, LPARAM
     Window *children = get_children(parent, &count);
     Window *list = count ? malloc(sizeof(Window) * count) : NULL;
     for (unsigned int i = 0; list && i < count; i++)
-        list[i] = children[count - 1 - i];
+        list[i] = parent == g_root ? top_level_of(children[count - 1 - i]) : children[count - 1 - i];
     if (children)
         XFree(children);
     x_unlock();
@@ -576,7 +621,7 @@ EXPORT LONG GetWindowLongW(HWND hwnd, int index)
     {
         if (attributes.map_state != IsUnmapped)
             style |= WS_VISIBLE;
-        if (get_parent(w) != g_root)
+        if (!is_top_level(w))
             style |= WS_CHILD;
         else if (is_popup(w, &attributes))
             style |= WS_POPUP;
@@ -609,15 +654,17 @@ EXPORT HWND GetAncestor(HWND hwnd, UINT flags)
     {
         Window parent = get_parent(w);
         if (flags == GA_PARENT)
-            result = parent;
+            result = has_wm_state(w) ? g_root : parent;
         else
         {
             result = w;
-            while (parent && parent != g_root)
+            while (parent && parent != g_root && !has_wm_state(result))
             {
                 result = parent;
                 parent = get_parent(parent);
             }
+            if (parent == g_root)
+                result = top_level_of(result);
         }
     }
     x_unlock();
@@ -986,7 +1033,7 @@ static void watch_root(void)
     unsigned int count = 0;
     Window *children = get_children(g_root, &count);
     for (unsigned int i = 0; i < count; i++)
-        select_top_level(children[i]);
+        select_top_level(top_level_of(children[i]));
     if (children)
         XFree(children);
     XSync(g_dpy, False);
@@ -1020,7 +1067,8 @@ EXPORT BOOL ScanReceiverStub_PumpEvents(int timeout_ms)
             select_top_level(event.xcreatewindow.window);
         else if (event.type == MapNotify && event.xmap.event == g_root)
         {
-            w = event.xmap.window;
+            w = top_level_of(event.xmap.window);
+            select_top_level(w);
             win_event = EVENT_OBJECT_SHOW;
         }
         else if (event.type == PropertyNotify && event.xproperty.state == PropertyNewValue &&
