@@ -1,15 +1,21 @@
 #!/usr/bin/env bash
-# Builds the receiver and starts it under Mono on a new Xvfb display (default :99) with two
-# 1920x1080 screens joined by Xinerama, a window manager (openbox) and a system tray (trayer) for
+# Builds the receiver and starts it under Mono on a new X display (default :99) with two 1920x1080
+# screens side by side joined by Xinerama, a window manager (openbox) and a system tray (trayer) for
 # hiding to the tray, and the Windows-desktop and netsh stand-ins in place.
 # Typed keys go to the key log ($SCANRECEIVER_KEYLOG, default /tmp/scanreceiver-keys.log).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/build.sh
-export DISPLAY="${DISPLAY_NUMBER:-:99}"
+display="${DISPLAY_NUMBER:-:99}"
+export DISPLAY=":${display#:}"
 if ! xdpyinfo -display "$DISPLAY" >/dev/null 2>&1; then
-  Xvfb "$DISPLAY" +xinerama -screen 0 1920x1080x24 -screen 1 1920x1080x24 >/dev/null 2>&1 &
+  # Xvfb puts every Xinerama screen at 0,0; Xephyr, nested in a plain Xvfb, places the second
+  # screen beside the first with -origin.
+  host=":$(( ${display#:} + 100 ))"
+  Xvfb "$host" -screen 0 3840x1080x24 >/dev/null 2>&1 &
   sleep 1
+  DISPLAY="$host" Xephyr "$DISPLAY" +xinerama -screen 1920x1080 -origin 1920,0 -screen 1920x1080 >/dev/null 2>&1 &
+  sleep 2
   openbox >/dev/null 2>&1 &
   trayer --edge bottom --align right --widthtype request --height 24 >/dev/null 2>&1 &
   sleep 1
