@@ -984,6 +984,8 @@ public class MainForm : Form
                 BeginInvoke(new Action(() =>
                 {
                     _shutdownCleanupCompleted = true;
+                    // Mono's Form ignores Close while the form is disabled.
+                    Enabled = true;
                     Close();
                 }));
             }
