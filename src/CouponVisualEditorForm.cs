@@ -847,7 +847,7 @@ namespace ScanReceiver
         /// Rotates the drawing about the centre of the bounds by moving the origin to the centre,
         /// rotating, and moving it back; angles under 0.01° are skipped.
         /// </summary>
-        private static void ApplyLayerTransform(Graphics graphics, Rectangle bounds, float rotation)
+        internal static void ApplyLayerTransform(Graphics graphics, Rectangle bounds, float rotation)
         {
             if (Math.Abs(rotation) < 0.01f)
             {
@@ -925,7 +925,7 @@ namespace ScanReceiver
         /// character at a time on a single line, each moved by its measured width plus the spacing,
         /// and stops after the first character whose end passes the right edge.
         /// </summary>
-        private static void DrawTextWithSpacing(Graphics graphics, string text, Font font, Brush brush, Rectangle bounds, int letterSpacing)
+        internal static void DrawTextWithSpacing(Graphics graphics, string text, Font font, Brush brush, Rectangle bounds, int letterSpacing)
         {
             float x = bounds.Left;
             float y = bounds.Top;
@@ -1375,7 +1375,7 @@ namespace ScanReceiver
         /// <summary>
         /// Any Kind other than "image" in any case, including null, counts as text.
         /// </summary>
-        private static bool IsImageLayer(CouponTextLayer layer)
+        internal static bool IsImageLayer(CouponTextLayer layer)
         {
             return string.Equals(layer.Kind, "image", StringComparison.OrdinalIgnoreCase);
         }
@@ -1410,7 +1410,7 @@ namespace ScanReceiver
         /// <summary>
         /// Combines bold and italic flags; with neither set the style is Regular.
         /// </summary>
-        private static FontStyle GetFontStyle(CouponTextLayer layer)
+        internal static FontStyle GetFontStyle(CouponTextLayer layer)
         {
             FontStyle style = FontStyle.Regular;
             if (layer.Bold)
@@ -1459,7 +1459,7 @@ namespace ScanReceiver
         /// eight mean AARRGGBB (#80FF0000 is half-transparent red). Any other length, or a non-hex
         /// digit, gives the fallback.
         /// </summary>
-        private static Color ParseColorOrDefault(string value, Color fallback)
+        internal static Color ParseColorOrDefault(string value, Color fallback)
         {
             string text = (value ?? string.Empty).Trim().TrimStart('#');
             try

@@ -6,7 +6,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Globalization;
 using System.Windows.Forms;
 using ScanReceiver.Models;
 using ScanReceiver.Services;
@@ -89,7 +88,7 @@ internal sealed class CouponScreen : BufferedPanel
         }
 
         var graphics = e.Graphics;
-        graphics.Clear(ParseColor(notice.BackgroundColor, Color.White));
+        graphics.Clear(CouponVisualEditorForm.ParseColorOrDefault(notice.BackgroundColor, Color.White));
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
@@ -128,8 +127,8 @@ internal sealed class CouponScreen : BufferedPanel
 
     /// <summary>
     /// The editor's rules: hidden layers, missing images and blank texts draw nothing; images are
-    /// at least 24 px; text uses its stored box when both sides are set, else its measured size;
-    /// rotation turns about the box centre; letter spacing draws one character at a time.
+    /// at least 24 px; text uses its stored box when both sides are set, else its measured size.
+    /// Rotation and letter spacing are drawn by the editor's own helpers.
     /// </summary>
     private void PaintLayer(Graphics graphics, CouponTextLayer layer)
     {
@@ -140,22 +139,21 @@ internal sealed class CouponScreen : BufferedPanel
 
         Rectangle bounds;
         var state = graphics.Save();
-        if (string.Equals(layer.Kind, "image", StringComparison.OrdinalIgnoreCase))
+        if (CouponVisualEditorForm.IsImageLayer(layer))
         {
             var fileName = Path.GetFileName(layer.ImageFileName ?? string.Empty);
             var image = string.IsNullOrWhiteSpace(fileName) ? null : LoadImage(Path.Combine(_assetDirectory, fileName));
             if (image is not null)
             {
                 bounds = new Rectangle(layer.X, layer.Y, Math.Max(24, layer.Width), Math.Max(24, layer.Height));
-                Rotate(graphics, bounds, layer.Rotation);
+                CouponVisualEditorForm.ApplyLayerTransform(graphics, bounds, layer.Rotation);
                 graphics.DrawImage(image, bounds);
             }
         }
         else if (!string.IsNullOrWhiteSpace(layer.Text))
         {
-            var style = (layer.Bold ? FontStyle.Bold : FontStyle.Regular) | (layer.Italic ? FontStyle.Italic : FontStyle.Regular);
-            using var font = new Font("Microsoft YaHei UI", Math.Max(8, layer.FontSize), style, GraphicsUnit.Pixel);
-            using var brush = new SolidBrush(ParseColor(layer.Color, Color.Black));
+            using var font = new Font("Microsoft YaHei UI", Math.Max(8, layer.FontSize), CouponVisualEditorForm.GetFontStyle(layer), GraphicsUnit.Pixel);
+            using var brush = new SolidBrush(CouponVisualEditorForm.ParseColorOrDefault(layer.Color, Color.Black));
             if (layer.Width > 0 && layer.Height > 0)
             {
                 bounds = new Rectangle(layer.X, layer.Y, Math.Max(32, layer.Width), Math.Max(24, layer.Height));
@@ -166,41 +164,11 @@ internal sealed class CouponScreen : BufferedPanel
                 bounds = Rectangle.Round(new RectangleF(layer.X, layer.Y, Math.Max(16, size.Width), Math.Max(16, size.Height)));
             }
 
-            Rotate(graphics, bounds, layer.Rotation);
-            if (layer.LetterSpacing == 0)
-            {
-                graphics.DrawString(layer.Text, font, brush, bounds);
-            }
-            else
-            {
-                float x = bounds.Left;
-                foreach (var ch in layer.Text)
-                {
-                    graphics.DrawString(ch.ToString(), font, brush, x, bounds.Top);
-                    x += graphics.MeasureString(ch.ToString(), font).Width + layer.LetterSpacing;
-                    if (x > bounds.Right)
-                    {
-                        break;
-                    }
-                }
-            }
+            CouponVisualEditorForm.ApplyLayerTransform(graphics, bounds, layer.Rotation);
+            CouponVisualEditorForm.DrawTextWithSpacing(graphics, layer.Text, font, brush, bounds, layer.LetterSpacing);
         }
 
         graphics.Restore(state);
-    }
-
-    private static void Rotate(Graphics graphics, Rectangle bounds, float rotation)
-    {
-        if (Math.Abs(rotation) < 0.01f)
-        {
-            return;
-        }
-
-        var centerX = bounds.Left + bounds.Width / 2f;
-        var centerY = bounds.Top + bounds.Height / 2f;
-        graphics.TranslateTransform(centerX, centerY);
-        graphics.RotateTransform(rotation);
-        graphics.TranslateTransform(-centerX, -centerY);
     }
 
     /// <summary>
@@ -210,7 +178,7 @@ internal sealed class CouponScreen : BufferedPanel
     private static CouponTextLayer[] BuildTopBottomLayers(CouponNoticeResponse notice)
     {
         var layers = new List<CouponTextLayer>();
-        var hasTextColor = ParseColor(notice.TextColor, Color.Empty) != Color.Empty;
+        var hasTextColor = CouponVisualEditorForm.ParseColorOrDefault(notice.TextColor, Color.Empty) != Color.Empty;
         if (!string.IsNullOrWhiteSpace(notice.TopText))
         {
             layers.Add(new CouponTextLayer { Text = notice.TopText, X = 32, Y = 36, FontSize = 22, Color = hasTextColor ? notice.TextColor : "#FF222222" });
@@ -246,21 +214,6 @@ internal sealed class CouponScreen : BufferedPanel
         }
 
         return image;
-    }
-
-    /// <summary>
-    /// The editor's colour format: six hex digits for RRGGBB or eight for AARRGGBB, with or
-    /// without '#'.
-    /// </summary>
-    private static Color ParseColor(string? value, Color fallback)
-    {
-        var text = (value ?? string.Empty).Trim().TrimStart('#');
-        if ((text.Length == 6 || text.Length == 8) && uint.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var argb))
-        {
-            return Color.FromArgb(text.Length == 6 ? (int)(argb | 0xFF000000) : (int)argb);
-        }
-
-        return fallback;
     }
 }
 
