@@ -67,10 +67,6 @@ internal sealed class SecondaryDisplayForm : Form
     private LibVLC? _libVlc;
     private MediaPlayer? _videoPlayer;
     private MediaPlayer? _couponAudioPlayer;
-    /// <summary>
-    /// Feeds the playing video's bytes to LibVLC; kept until the player has stopped.
-    /// </summary>
-    private StreamMediaInput? _videoInput;
     private Image? _adImage;
     private int _adIndex = -1;
     private CashierNoticeResponse? _billNotice;
@@ -363,7 +359,7 @@ internal sealed class SecondaryDisplayForm : Form
         {
             _adIndex = (_adIndex + 1) % items.Count;
             var item = items[_adIndex];
-            if (_owner.TryReadAdFile(item.Id, out var bytes) && (item.IsVideo ? TryPlayVideo(bytes) : TryLoadAdImage(bytes)))
+            if (_owner.TryGetAdPath(item.Id, out var path) && (item.IsVideo ? TryPlayVideo(path) : TryLoadAdImage(path)))
             {
                 CurrentAd = item;
             }
@@ -378,18 +374,16 @@ internal sealed class SecondaryDisplayForm : Form
         _adImagePanel.Invalidate();
     }
 
-    private bool TryLoadAdImage(byte[] bytes)
+    private bool TryLoadAdImage(string path)
     {
         try
         {
-            using var stream = new MemoryStream(bytes);
-            using var image = Image.FromStream(stream);
-            _adImage = new Bitmap(image);
+            _adImage = SignatureImageService.LoadImage(path);
             return true;
         }
-        catch (ArgumentException)
+        catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException)
         {
-            // Formats GDI+ cannot decode (WebP) are skipped.
+            // Missing files and formats GDI+ cannot decode (WebP) are skipped.
             return false;
         }
     }
@@ -419,11 +413,11 @@ internal sealed class SecondaryDisplayForm : Form
     }
 
     /// <summary>
-    /// Plays a video from memory into the video panel. Filled, it is cropped to the panel's
+    /// Plays a video file into the video panel. Filled, it is cropped to the panel's
     /// shape so it covers the panel; fitted, LibVLC shows it whole. Muted videos get no audio
     /// track at all; volume and sound card are set once playback has started.
     /// </summary>
-    private bool TryPlayVideo(byte[] bytes)
+    private bool TryPlayVideo(string path)
     {
         try
         {
@@ -444,8 +438,7 @@ internal sealed class SecondaryDisplayForm : Form
                 });
             }
 
-            _videoInput = new StreamMediaInput(new MemoryStream(bytes));
-            using var media = new Media(libVlc, _videoInput);
+            using var media = new Media(libVlc, path, FromType.FromPath);
             if (_settings.SecondaryDisplayMuteVideo)
             {
                 media.AddOption(":no-audio");
@@ -466,8 +459,6 @@ internal sealed class SecondaryDisplayForm : Form
     private void StopVideo()
     {
         _videoPlayer?.Stop();
-        _videoInput?.Dispose();
-        _videoInput = null;
     }
 
     private void PlayCouponAudio(string path)

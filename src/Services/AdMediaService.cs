@@ -123,28 +123,34 @@ public sealed class AdMediaService
     public bool RotateLeft(string id) => Rotate(id, RotateFlipType.Rotate270FlipNone);
 
     /// <summary>
+    /// The file of the item with this id; false for an unknown id.
+    /// </summary>
+    public bool TryGetFilePath(string id, out string path)
+    {
+        lock (_syncRoot)
+        {
+            var item = Find(id);
+            path = item is null ? string.Empty : Path.Combine(_directory, item.FileName);
+            return item is not null;
+        }
+    }
+
+    /// <summary>
     /// Reads the whole file of the item with this id; false for an unknown id or a missing file.
     /// </summary>
     public bool TryOpenFile(string id, out byte[] bytes, out string contentType)
     {
         bytes = Array.Empty<byte>();
         contentType = string.Empty;
-        string path;
-        lock (_syncRoot)
+        if (!TryGetFilePath(id, out var path))
         {
-            var item = Find(id);
-            if (item is null)
-            {
-                return false;
-            }
-
-            path = Path.Combine(_directory, item.FileName);
-            var extension = Path.GetExtension(item.FileName);
-            contentType = VideoTypes.TryGetValue(extension, out var videoType)
-                ? videoType
-                : ImageTypes.TryGetValue(extension, out var imageType) ? imageType : "application/octet-stream";
+            return false;
         }
 
+        var extension = Path.GetExtension(path);
+        contentType = VideoTypes.TryGetValue(extension, out var videoType)
+            ? videoType
+            : ImageTypes.TryGetValue(extension, out var imageType) ? imageType : "application/octet-stream";
         try
         {
             bytes = File.ReadAllBytes(path);

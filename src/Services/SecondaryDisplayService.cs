@@ -209,7 +209,7 @@ public sealed class SecondaryDisplayService : IDisposable
     /// </summary>
     internal IReadOnlyList<AdMediaItem> GetAdItems() => _adMediaService.GetItems();
 
-    internal bool TryReadAdFile(string id, out byte[] bytes) => _adMediaService.TryOpenFile(id, out bytes, out _);
+    internal bool TryGetAdPath(string id, out string path) => _adMediaService.TryGetFilePath(id, out path);
 
     /// <summary>
     /// Types one keypad key through the current processor, with the configured token as the
