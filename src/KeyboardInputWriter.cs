@@ -24,7 +24,7 @@ namespace ScanReceiver
             var appendVirtualKey = GetAppendVirtualKey(appendKey);
             if (appendVirtualKey != 0)
             {
-                Send(VirtualKey(appendVirtualKey, keyUp: false), VirtualKey(appendVirtualKey, keyUp: true));
+                Press(appendVirtualKey);
             }
         }
 
@@ -48,17 +48,17 @@ namespace ScanReceiver
 
         public void SendBackspace()
         {
-            Send(VirtualKey(NativeMethods.VK_BACK, keyUp: false), VirtualKey(NativeMethods.VK_BACK, keyUp: true));
+            Press(NativeMethods.VK_BACK);
         }
 
         public void SendEnter()
         {
-            Send(VirtualKey(NativeMethods.VK_RETURN, keyUp: false), VirtualKey(NativeMethods.VK_RETURN, keyUp: true));
+            Press(NativeMethods.VK_RETURN);
         }
 
         public void SendEscape()
         {
-            Send(VirtualKey(NativeMethods.VK_ESCAPE, keyUp: false), VirtualKey(NativeMethods.VK_ESCAPE, keyUp: true));
+            Press(NativeMethods.VK_ESCAPE);
         }
 
         /// <summary>The virtual key pressed after the text, or 0 for AppendKey.None.</summary>
@@ -71,6 +71,12 @@ namespace ScanReceiver
                 AppendKey.Space => NativeMethods.VK_SPACE,
                 _ => 0
             };
+        }
+
+        /// <summary>Presses and releases one key by its virtual-key code.</summary>
+        private static void Press(ushort virtualKey)
+        {
+            Send(VirtualKey(virtualKey, keyUp: false), VirtualKey(virtualKey, keyUp: true));
         }
 
         internal static NativeMethods.INPUT VirtualKey(ushort virtualKey, bool keyUp)

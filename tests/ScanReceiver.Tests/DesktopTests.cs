@@ -229,7 +229,7 @@ namespace ScanReceiver.Tests
         }
 
         /// <summary>Runs the message loop until the condition holds, for at most ten seconds.</summary>
-        private static bool PumpUntil(Func<bool> condition)
+        internal static bool PumpUntil(Func<bool> condition)
         {
             var stopwatch = Stopwatch.StartNew();
             while (stopwatch.Elapsed < TimeSpan.FromSeconds(10))

@@ -4,14 +4,12 @@
  * HTTP reaching the recent list, and F8 hiding and showing that list.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Xunit;
@@ -36,7 +34,7 @@ namespace ScanReceiver.Tests
             using var form = new TestMainForm();
             form.Show();
             var status = form.Controls.Find("statusLabel", true).Single();
-            Assert.True(PumpUntil(() => status.Text == "正在监听"), "status: " + status.Text);
+            Assert.True(DesktopTests.PumpUntil(() => status.Text == "正在监听"), "status: " + status.Text);
             try
             {
                 var token = form.Controls.Find("tokenTextBox", true).Single().Text;
@@ -48,7 +46,7 @@ namespace ScanReceiver.Tests
                 var body = new StringContent("{\"token\":\"" + token + "\",\"code\":\"6901234567892\",\"format\":\"EAN_13\"}", Encoding.UTF8, "application/json");
                 var send = client.PostAsync($"http://127.0.0.1:{port}/api/scan", body);
                 var records = (ListBox)form.Controls.Find("recordsListBox", true).Single();
-                Assert.True(PumpUntil(() => send.IsCompleted && records.Items.Count > 0), "scan not listed");
+                Assert.True(DesktopTests.PumpUntil(() => send.IsCompleted && records.Items.Count > 0), "scan not listed");
                 Assert.Equal(HttpStatusCode.OK, send.Result.StatusCode);
                 Assert.Contains("6901234567892", records.Items[0].ToString());
 
@@ -61,23 +59,6 @@ namespace ScanReceiver.Tests
             {
                 ((Button)form.Controls.Find("stopButton", true).Single()).PerformClick();
             }
-        }
-
-        private static bool PumpUntil(Func<bool> condition)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (stopwatch.Elapsed < TimeSpan.FromSeconds(15))
-            {
-                Application.DoEvents();
-                if (condition())
-                {
-                    return true;
-                }
-
-                Thread.Sleep(20);
-            }
-
-            return false;
         }
 
         private sealed class TestMainForm : MainForm
