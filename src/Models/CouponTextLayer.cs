@@ -2,7 +2,8 @@
  * One text or image layer drawn on a coupon screen, placed in the coordinates of the canvas it was
  * designed on (DesignWidth x DesignHeight). Edited by CouponTextLayerEditorForm and
  * CouponVisualEditorForm, stored with its campaign and sent with coupon notices. Plain data; the
- * callers copy it field by field.
+ * callers copy it field by field, and a copy equals its source, so the campaign form can find the
+ * layer behind a list box row.
  */
 namespace ScanReceiver.Models;
 
@@ -57,4 +58,38 @@ public sealed class CouponTextLayer
     public bool Italic { get; set; }
 
     public bool Visible { get; set; } = true;
+
+    public override bool Equals(object obj)
+    {
+        return obj is CouponTextLayer other
+            && Kind == other.Kind
+            && Text == other.Text
+            && ImageFileName == other.ImageFileName
+            && X == other.X
+            && Y == other.Y
+            && Width == other.Width
+            && Height == other.Height
+            && DesignWidth == other.DesignWidth
+            && DesignHeight == other.DesignHeight
+            && FontSize == other.FontSize
+            && Rotation == other.Rotation
+            && LetterSpacing == other.LetterSpacing
+            && Color == other.Color
+            && Bold == other.Bold
+            && Italic == other.Italic
+            && Visible == other.Visible;
+    }
+
+    public override int GetHashCode()
+    {
+        return ((Text ?? string.Empty).GetHashCode() * 397) ^ (X * 31 + Y);
+    }
+
+    /// <summary>
+    /// What a layer list shows: the text, or an image layer's file name.
+    /// </summary>
+    public override string ToString()
+    {
+        return string.IsNullOrEmpty(Text) ? ImageFileName ?? string.Empty : Text;
+    }
 }
