@@ -506,6 +506,8 @@ public sealed class CouponCampaignForm : Form
     private void BindCampaignList()
     {
         _campaignListBox.DataSource = null;
+        // Mono restores the old binding position on rebinding, past the end once the last item went.
+        _campaignListBox.BindingContext = new BindingContext();
         _campaignListBox.DisplayMember = "Name";
         _campaignListBox.DataSource = _campaigns;
 
