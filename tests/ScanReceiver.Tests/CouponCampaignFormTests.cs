@@ -2,7 +2,8 @@
  * Drives 营销发券 (CouponCampaignForm) through its own buttons on a CouponService backed by a
  * coupons.json in a temporary folder: a text layer edited and another deleted reach the saved
  * campaign, and deleting the last campaign of the list leaves the form working. Modal dialogs are
- * answered from a timer that runs inside their message loop.
+ * answered from a timer that runs inside their message loop; controls are found with
+ * SecondaryDisplayTests.Find.
  */
 using System;
 using System.IO;
@@ -42,21 +43,21 @@ namespace ScanReceiver.Tests
             form.Show();
             // Enter on the highlighted campaign loads it into the editor, as a user would.
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(Find<ListBox>(form, "活动列表"), new object[] { new KeyEventArgs(Keys.Enter) });
-            var layers = Find<ListBox>(form, "文字图层");
+                .Invoke((ListBox)SecondaryDisplayTests.Find(form, "活动列表"), new object[] { new KeyEventArgs(Keys.Enter) });
+            var layers = (ListBox)SecondaryDisplayTests.Find(form, "文字图层");
 
             layers.SelectedIndex = 0;
             AnswerNextDialog(form, dialog =>
             {
-                Find<TextBox>(dialog, "文字内容").Text = "满200减30";
-                Find<Button>(dialog, "确定").PerformClick();
+                SecondaryDisplayTests.Find(dialog, "文字内容").Text = "满200减30";
+                Press(dialog, "确定");
             });
-            Find<Button>(form, "编辑文字图层").PerformClick();
+            Press(form, "编辑文字图层");
             layers.SelectedIndex = 1;
-            Find<Button>(form, "删除文字图层").PerformClick();
+            Press(form, "删除文字图层");
             Assert.Equal(new[] { "满200减30" }, layers.Items.Cast<CouponTextLayer>().Select(layer => layer.Text));
 
-            Find<Button>(form, "保存").PerformClick();
+            Press(form, "保存");
             var saved = Assert.Single(new CouponService(StorePath, _directory).GetCampaigns());
             Assert.Equal(new[] { "满200减30" }, saved.TextLayers.Select(layer => layer.Text));
         }
@@ -68,17 +69,17 @@ namespace ScanReceiver.Tests
             service.SaveCampaigns(new[] { new CouponCampaign { Name = "满减活动" } });
             using var form = new CouponCampaignForm(service, _directory);
             form.Show();
-            var campaigns = Find<ListBox>(form, "活动列表");
+            var campaigns = (ListBox)SecondaryDisplayTests.Find(form, "活动列表");
 
             // 新增 appends the new campaign and loads it; 删除 then removes the list's last item.
-            Find<Button>(form, "新增活动").PerformClick();
+            Press(form, "新增活动");
             Assert.Equal(2, campaigns.Items.Count);
             AnswerNextDialog(form, dialog => dialog.DialogResult = DialogResult.Yes);
-            Find<Button>(form, "删除活动").PerformClick();
+            Press(form, "删除活动");
             Assert.Equal(new[] { "满减活动" }, campaigns.Items.Cast<CouponCampaign>().Select(campaign => campaign.Name));
             Assert.Equal(0, campaigns.SelectedIndex);
 
-            Find<Button>(form, "保存").PerformClick();
+            Press(form, "保存");
             Assert.Equal(new[] { "满减活动" }, new CouponService(StorePath, _directory).GetCampaigns().Select(campaign => campaign.Name));
         }
 
@@ -87,11 +88,9 @@ namespace ScanReceiver.Tests
             Directory.Delete(_directory, true);
         }
 
-        private static T Find<T>(Control root, string accessibleName) where T : Control
+        private static void Press(Control root, string accessibleName)
         {
-            return root.Controls.Cast<Control>()
-                .Select(child => child is T match && match.AccessibleName == accessibleName ? match : Find<T>(child, accessibleName))
-                .FirstOrDefault(found => found != null);
+            ((Button)SecondaryDisplayTests.Find(root, accessibleName)).PerformClick();
         }
 
         /// <summary>Answers the next modal dialog opened over owner once its loop is running.</summary>

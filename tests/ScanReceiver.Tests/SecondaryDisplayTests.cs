@@ -275,7 +275,8 @@ namespace ScanReceiver.Tests
             return Application.OpenForms.OfType<SecondaryDisplayForm>().ToArray();
         }
 
-        private static Control? Find(Control root, string accessibleName)
+        /// <summary>The first control below root with that accessible name; also used by CouponCampaignFormTests.</summary>
+        internal static Control? Find(Control root, string accessibleName)
         {
             foreach (Control child in root.Controls)
             {
