@@ -678,9 +678,14 @@ namespace ScanReceiver
                 _dragMode = DragMode.Qr;
                 return;
             }
-            // Searching from the last index finds the layer drawn on top when layers overlap.
+            // Searching from the last index finds the layer drawn on top when layers overlap;
+            // hidden layers aren't drawn, so they can't be hit.
             for (int i = _layers.Count - 1; i >= 0; i--)
             {
+                if (!_layers[i].Visible)
+                {
+                    continue;
+                }
                 Rectangle bounds = GetLayerBounds(_layers[i]);
                 PointF localPoint = ToLayerLocalPoint(e.Location, bounds, _layers[i].Rotation);
                 if (bounds.Contains(Point.Round(localPoint)))
@@ -710,8 +715,10 @@ namespace ScanReceiver
             _lastPoint = e.Location;
             if (_dragMode == DragMode.Qr)
             {
-                _qrOffsetX += deltaX;
-                _qrOffsetY += deltaY;
+                // Kept no further left or up than GetQrRectangle clamps to, so the stored offset
+                // matches the shown position.
+                _qrOffsetX = Math.Max(-((_canvasWidth - QrSize) / 2), _qrOffsetX + deltaX);
+                _qrOffsetY = Math.Max(-(_canvasHeight - QrSize - 90), _qrOffsetY + deltaY);
             }
             else if (_dragIndex >= 0 && _dragIndex < _layers.Count)
             {
@@ -726,8 +733,11 @@ namespace ScanReceiver
                 }
                 else if (_dragMode == DragMode.ResizeLayer)
                 {
-                    layer.Width = Math.Max(32, layer.Width + deltaX);
-                    layer.Height = Math.Max(24, layer.Height + deltaY);
+                    // Starts from the shown bounds, which are measured from the text while no
+                    // size is stored.
+                    Rectangle textBounds = GetTextLayerBounds(layer);
+                    layer.Width = Math.Max(32, textBounds.Width + deltaX);
+                    layer.Height = Math.Max(24, textBounds.Height + deltaY);
                 }
                 else if (_dragMode == DragMode.RotateLayer)
                 {
@@ -976,8 +986,20 @@ namespace ScanReceiver
                     string targetPath = Path.Combine(_assetDirectory, fileName);
                     File.Copy(sourcePath, targetPath, true);
                     // Only used to read the pixel size; the using releases the lock on the copied
-                    // file.
-                    using (Image image = Image.FromFile(targetPath))
+                    // file. A file that doesn't decode as an image loses its copy and adds no
+                    // layer.
+                    Image image;
+                    try
+                    {
+                        image = Image.FromFile(targetPath);
+                    }
+                    catch (OutOfMemoryException)
+                    {
+                        File.Delete(targetPath);
+                        MessageBox.Show(this, "无法读取图片：" + Path.GetFileName(sourcePath), "上传排版图片", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        continue;
+                    }
+                    using (image)
                     {
                         int maxWidth = _canvasWidth / 2;
                         int maxHeight = _canvasHeight / 2;

@@ -1,11 +1,13 @@
 /*
  * Drives 营销发券 (CouponCampaignForm) through its own buttons on a CouponService backed by a
  * coupons.json in a temporary folder: a text layer edited and another deleted reach the saved
- * campaign, and deleting the last campaign of the list leaves the form working. Modal dialogs are
+ * campaign, deleting the last campaign of the list leaves the form working, and the visual editor
+ * turns down an upload that is no image. Modal dialogs (file dialogs too, through ChooseFile) are
  * answered from a timer that runs inside their message loop; controls are found with
  * SecondaryDisplayTests.Find.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -63,6 +65,26 @@ namespace ScanReceiver.Tests
         }
 
         [Fact]
+        public void VisualEditorUploadOfAFileThatIsNoImageAddsNoLayerAndKeepsNoCopy()
+        {
+            var notImage = Path.Combine(_directory, "notes.png");
+            File.WriteAllText(notImage, "not an image");
+            var assets = Path.Combine(_directory, "assets");
+            using var editor = new CouponVisualEditorForm(assets, string.Empty, "#FFFFFFFF", string.Empty, new CouponTextLayer[0], 0, 0);
+            editor.Show();
+
+            AnswerNextDialog(editor, dialog =>
+            {
+                ChooseFile(dialog, notImage);
+                AnswerNextDialog(dialog, message => message.DialogResult = DialogResult.OK);
+            });
+            Press(editor, "上传图片");
+
+            Assert.Empty(((ListBox)SecondaryDisplayTests.Find(editor, "图层")).Items);
+            Assert.Empty(Directory.GetFiles(assets));
+        }
+
+        [Fact]
         public void DeletingTheLastCampaignKeepsTheFormAndSavesTheRest()
         {
             var service = new CouponService(StorePath, _directory);
@@ -94,7 +116,7 @@ namespace ScanReceiver.Tests
         }
 
         /// <summary>Answers the next modal dialog opened over owner once its loop is running.</summary>
-        private static void AnswerNextDialog(Form owner, Action<Form> answer)
+        internal static void AnswerNextDialog(Form owner, Action<Form> answer)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (_, _) =>
@@ -107,6 +129,19 @@ namespace ScanReceiver.Tests
                 }
             };
             timer.Start();
+        }
+
+        /// <summary>Types the path into an open file dialog's file name box and presses Open.</summary>
+        internal static void ChooseFile(Form dialog, string path)
+        {
+            var controls = Descendants(dialog).ToList();
+            controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            controls.OfType<Button>().First(button => button.Text.Replace("&", string.Empty) == "Open").PerformClick();
+        }
+
+        private static IEnumerable<Control> Descendants(Control root)
+        {
+            return root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
         }
     }
 }
