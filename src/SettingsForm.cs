@@ -1083,8 +1083,10 @@ namespace ScanReceiver
             _tabs.Controls.Add(_secondaryDisplayTab);
             Controls.Add(_tabs);
             Controls.Add(_footerPanel);
-            _tabs.BringToFront();
+            // Docking runs from the back of the z-order, so the footer goes behind the tabs and
+            // takes its strip first, and the tabs fill what is left above it.
             _footerPanel.BringToFront();
+            _tabs.BringToFront();
             _contentPanel.BringToFront();
         }
 
@@ -1308,9 +1310,10 @@ namespace ScanReceiver
 
         /// <summary>
         /// Copies the chosen image into the logo directory as cashier-logo plus the original
-        /// extension. It first deletes every existing cashier-logo.* file, so that when a .jpg
-        /// replaces a .png only one logo file remains. Only the target file name is placed in the
-        /// text box, and saving stores it.
+        /// extension. It then deletes the other cashier-logo.* files except the one the loaded
+        /// settings name, so that when a .jpg replaces a .png no stale logo piles up while a
+        /// cancelled dialog still finds its logo. A failed copy deletes nothing. Only the target
+        /// file name is placed in the text box, and saving stores it.
         /// </summary>
         private void uploadLogoButton_Click(object sender, EventArgs e)
         {
@@ -1326,14 +1329,34 @@ namespace ScanReceiver
                 }
 
                 Directory.CreateDirectory(_cashierLogoDirectory);
-                foreach (string existingFile in Directory.EnumerateFiles(_cashierLogoDirectory, "cashier-logo.*"))
-                {
-                    File.Delete(existingFile);
-                }
-
                 string extension = Path.GetExtension(dialog.FileName);
                 string targetFileName = "cashier-logo" + extension;
-                File.Copy(dialog.FileName, Path.Combine(_cashierLogoDirectory, targetFileName), true);
+                string targetPath = Path.Combine(_cashierLogoDirectory, targetFileName);
+                // The current logo chosen again is already in place and isn't copied onto itself.
+                if (!string.Equals(Path.GetFullPath(dialog.FileName), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+                {
+                    try
+                    {
+                        File.Copy(dialog.FileName, targetPath, true);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                    {
+                        MessageBox.Show(this, ex.Message, "上传 Logo 失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        return;
+                    }
+                }
+
+                string savedFileName = NormalizeLogoFileName(_initialConfig.CashierLogoFileName);
+                foreach (string existingFile in Directory.EnumerateFiles(_cashierLogoDirectory, "cashier-logo.*"))
+                {
+                    string existingFileName = Path.GetFileName(existingFile);
+                    if (!string.Equals(existingFileName, targetFileName, StringComparison.OrdinalIgnoreCase) &&
+                        !string.Equals(existingFileName, savedFileName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        File.Delete(existingFile);
+                    }
+                }
+
                 _logoPathTextBox.Text = targetFileName;
             }
         }
