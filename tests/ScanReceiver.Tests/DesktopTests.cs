@@ -1,9 +1,9 @@
 /*
  * Tests the program's Windows-desktop code (NativeMethods, the input writers, GlobalHotKeyGesture,
- * CashierNoticeService's window detection and WindowMonitorService's matching and preview) against
- * the stubs/win32 stand-in under Xvfb: typed keys are read back from the stand-in's key log
- * (SCANRECEIVER_KEYLOG, pointed at a temporary file per test), windows are Forms the test shows,
- * and the hotkey press comes from xdotool.
+ * CashierNoticeService's window detection and sweep, and WindowMonitorService's matching and
+ * preview) against the stubs/win32 stand-in under Xvfb: typed keys are read back from the
+ * stand-in's key log (SCANRECEIVER_KEYLOG, pointed at a temporary file per test), windows are Forms
+ * the test shows or xmessage, and the hotkey press comes from xdotool.
  */
 using System;
 using System.Collections.Generic;
@@ -176,6 +176,35 @@ namespace ScanReceiver.Tests
             Assert.Equal("12.50", notice!.Amount);
             Assert.True(service.GetLatest().HasNotice);
             service.Stop();
+        }
+
+        [Fact]
+        public void DisabledCashierNoticeServiceSweepsNoNotificationHostUntilEnabledAgain()
+        {
+            using var service = new CashierNoticeService(new LogService(Path.Combine(_directory, "scan.log"), 0));
+            using var detected = new ManualResetEventSlim();
+            service.NoticeDetected += (_, _) => detected.Set();
+            service.Start();
+            service.UpdateOptions(false, false, false, false, "none", false, "测试店", string.Empty, string.Empty);
+
+            // A window of a process named explorer is what the periodic sweep looks at; xmessage
+            // copied under that name shows one.
+            var explorer = Path.Combine(_directory, "explorer");
+            File.Copy("/usr/bin/xmessage", explorer);
+            Process.Start("chmod", "+x " + explorer)!.WaitForExit();
+            using var host = Process.Start(new ProcessStartInfo(explorer, "-title \"新通知 微信收款到账 30.00元\" x") { UseShellExecute = false })!;
+            try
+            {
+                Assert.False(PumpUntil(() => detected.IsSet), "notice detected while disabled");
+                service.UpdateOptions(true, false, false, false, "none", false, "测试店", string.Empty, string.Empty);
+                Assert.True(PumpUntil(() => detected.IsSet), "notice not detected once enabled");
+                Assert.Equal("30.00", service.GetLatest().Amount);
+            }
+            finally
+            {
+                host.Kill();
+                service.Stop();
+            }
         }
 
         [Fact]
