@@ -279,12 +279,14 @@ namespace ScanReceiver.Services
                     // GA_ROOT climbs from the control under the cursor to its top-level window, so
                     // the rule describes the whole popup rather than a button or label inside it.
                     selectedWindow = NativeMethods.GetAncestor(selectedWindow, NativeMethods.GA_ROOT);
-                    // Clicks on the instruction popup or the owner form don't end the loop; only
-                    // another top-level window does.
+                    // Clicks on the instruction popup or the owner form don't end the loop and
+                    // don't count as a choice; only another top-level window does.
                     if (selectedWindow != IntPtr.Zero && selectedWindow != popupHandle && selectedWindow != ownerHandle)
                     {
                         break;
                     }
+
+                    selectedWindow = IntPtr.Zero;
                 }
 
                 leftButtonWasDown = leftButtonDown;
@@ -292,8 +294,8 @@ namespace ScanReceiver.Services
 
             popup.Close();
 
-            // When no click was seen at all within 15 seconds, selectedWindow is still zero and no
-            // rule is built.
+            // When no click on another window was seen within 15 seconds, selectedWindow is zero
+            // and no rule is built.
             if (selectedWindow == IntPtr.Zero)
             {
                 return null;
@@ -552,7 +554,7 @@ namespace ScanReceiver.Services
                     // Any exception while resolving the process or its MainModule skips this
                     // window here, unlike TryFindBestMatchedWindow, which keeps such windows with
                     // empty names.
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -788,7 +790,7 @@ namespace ScanReceiver.Services
                 // window can still match a rule by class name alone.
                 try
                 {
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -892,7 +894,7 @@ namespace ScanReceiver.Services
                 var exePath = string.Empty;
                 try
                 {
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -1005,7 +1007,7 @@ namespace ScanReceiver.Services
 
                 try
                 {
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -1072,7 +1074,7 @@ namespace ScanReceiver.Services
 
                 try
                 {
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -1395,7 +1397,7 @@ namespace ScanReceiver.Services
             var exePath = string.Empty;
             try
             {
-                var process = Process.GetProcessById((int)processId);
+                using var process = Process.GetProcessById((int)processId);
                 processName = process.ProcessName;
                 exePath = process.MainModule?.FileName ?? string.Empty;
             }
@@ -1502,7 +1504,7 @@ namespace ScanReceiver.Services
 
                 try
                 {
-                    var process = Process.GetProcessById((int)processId);
+                    using var process = Process.GetProcessById((int)processId);
                     processName = process.ProcessName;
                     exePath = process.MainModule?.FileName ?? string.Empty;
                 }
@@ -2575,9 +2577,10 @@ namespace ScanReceiver.Services
             thread.IsBackground = true;
             thread.Start();
             // A timed-out helper thread keeps running in the background; this call returns null
-            // without waiting for it.
+            // without waiting for it, and the bitmap it makes later is disposed when it finishes.
             if (!completed.Task.Wait(220) || error != null)
             {
+                completed.Task.ContinueWith(_ => result?.Dispose());
                 return null;
             }
 
@@ -2621,6 +2624,7 @@ namespace ScanReceiver.Services
             if (!completed.Task.Wait(220))
             {
                 failureReason = "capture-timeout";
+                completed.Task.ContinueWith(_ => result?.Dispose());
                 return null;
             }
             if (error != null)
