@@ -251,7 +251,11 @@ internal static class Program
     /// its own copy.
     /// </summary>
     private const string SingleInstanceMutexName = @"Local\BraraZoInteractiveScreen.SingleInstance";
-    private const string SingleInstancePipeName = "BraraZoInteractiveScreen.SingleInstance.Show";
+    /// <summary>
+    /// Pipe names reach across sessions, so the session id keeps each session's show requests with
+    /// that session's copy, as the Local\ mutex does.
+    /// </summary>
+    private static readonly string SingleInstancePipeName = "BraraZoInteractiveScreen.SingleInstance.Show." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
     private static Mutex? _singleInstanceMutex;
     private static MainForm? _mainForm;
 
