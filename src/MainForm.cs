@@ -1477,7 +1477,9 @@ public class MainForm : Form
         _registeredHotkey = ParseHotKeyOrDefault(_config.KeyboardHotkey);
         if (_registeredHotkey.Key == Keys.None)
         {
-            return true;
+            return TryRegisterCouponHotKey(showError)
+                && TryRegisterCancelSignatureHotKey(showError)
+                && TryRegisterManualCouponHotKeys(showError);
         }
 
         if (NativeMethods.RegisterHotKey(Handle, HotkeyId, _registeredHotkey.Modifiers, (uint)_registeredHotkey.Key))

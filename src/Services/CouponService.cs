@@ -894,6 +894,7 @@ public sealed class CouponService
         _latest = new CouponNoticeResponse();
         _latestCreatedUtc = DateTime.MinValue;
         ResetDeliveryStateUnsafe();
+        _latestDeliveryStatus = "none";
     }
 
     private static string GetContentType(string path)
