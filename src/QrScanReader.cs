@@ -228,7 +228,7 @@ public sealed class PersistencePaths
         }
     }
 
-    private static bool PathsEqual(string left, string right)
+    internal static bool PathsEqual(string left, string right)
     {
         // For example, "C:\App\" and "c:\app" compare equal: relative paths resolve against the
         // current directory and trailing separators are trimmed.

@@ -1333,7 +1333,7 @@ namespace ScanReceiver
                 string targetFileName = "cashier-logo" + extension;
                 string targetPath = Path.Combine(_cashierLogoDirectory, targetFileName);
                 // The current logo chosen again is already in place and isn't copied onto itself.
-                if (!string.Equals(Path.GetFullPath(dialog.FileName), Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+                if (!PersistencePaths.PathsEqual(dialog.FileName, targetPath))
                 {
                     try
                     {
