@@ -1,6 +1,6 @@
 /*
  * Starts the main window as Program does, on a data folder under the test run's own HOME and a
- * free port, and checks the start job (token, port, pairing QR code, 正在监听), a scan sent over
+ * free port, and checks the start (token, port, pairing QR code, 正在监听), a scan sent over
  * HTTP reaching the recent list, and F8 hiding and showing that list.
  */
 using System;

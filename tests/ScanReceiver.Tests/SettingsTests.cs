@@ -1,5 +1,5 @@
 /*
- * The settings job's rules: ConfigService repairs a stored config (ranges, the append key, the
+ * The settings rules: ConfigService repairs a stored config (ranges, the append key, the
  * hotkey spelling, the token, the confirm-only rule) and rewrites the file, a malformed file falls
  * back to defaults, auto-start is kept in the registry for the executable, and the settings dialog
  * shows its lowest controls above its footer and keeps the saved logo when another is uploaded.
