@@ -474,7 +474,7 @@ namespace ScanReceiver.Services
                 return false;
             }
 
-            if (!IsCachedProjectionWindowAlive(cache.WindowHandle))
+            if (!IsWindowAliveAndVisible(cache.WindowHandle))
             {
                 ClearProjectionCache();
                 return false;
@@ -727,7 +727,7 @@ namespace ScanReceiver.Services
         /// Shared by the projection cache and the signature state: a handle counts as alive only if
         /// it is still a window, visible, and has a readable, non-empty size.
         /// </summary>
-        private static bool IsCachedProjectionWindowAlive(IntPtr hwnd)
+        private static bool IsWindowAliveAndVisible(IntPtr hwnd)
         {
             if (hwnd == IntPtr.Zero)
             {
@@ -1323,7 +1323,7 @@ namespace ScanReceiver.Services
                 activeKey = _activeSignatureKey;
             }
 
-            if (activeHwnd == IntPtr.Zero || string.IsNullOrWhiteSpace(activeKey) || !IsCachedProjectionWindowAlive(activeHwnd))
+            if (activeHwnd == IntPtr.Zero || string.IsNullOrWhiteSpace(activeKey) || !IsWindowAliveAndVisible(activeHwnd))
             {
                 return;
             }
@@ -1646,7 +1646,7 @@ namespace ScanReceiver.Services
         /// substrings. A five-token rule can thus reach 5 through token matches, above the
         /// containment score of 4.
         /// </summary>
-        private static int CalculateTitleScore(string expectedSignature, string candidateSignature)
+        private static int CalculateSignatureScore(string expectedSignature, string candidateSignature)
         {
             if (string.IsNullOrWhiteSpace(expectedSignature) || string.IsNullOrWhiteSpace(candidateSignature))
             {
@@ -1671,8 +1671,7 @@ namespace ScanReceiver.Services
                 return 4;
             }
 
-            var tokenMatches = expectedTokens.Count(token => candidateSignature.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0);
-            return tokenMatches;
+            return expectedTokens.Count(token => candidateSignature.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>
@@ -2016,12 +2015,12 @@ namespace ScanReceiver.Services
                 ? BuildTitleSignature(rule.Title)
                 : rule.TitleSignature;
             var candidateTitleSignature = BuildTitleSignature(candidate.Title);
-            var titleScore = CalculateTitleScore(ruleTitleSignature, candidateTitleSignature);
+            var titleScore = CalculateSignatureScore(ruleTitleSignature, candidateTitleSignature);
             var exactTitle = !string.IsNullOrWhiteSpace(rule.Title)
                 && string.Equals(rule.Title.Trim(), candidate.Title?.Trim(), StringComparison.OrdinalIgnoreCase);
             var ruleContentSignature = string.IsNullOrWhiteSpace(rule.ContentSignature) ? string.Empty : rule.ContentSignature;
             var candidateContentSignature = candidate.GetContentSignature();
-            var contentScore = CalculateTitleScore(ruleContentSignature, candidateContentSignature);
+            var contentScore = CalculateSignatureScore(ruleContentSignature, candidateContentSignature);
             var hasStrongContentMatch = IsStrongContentMatch(ruleContentSignature, candidateContentSignature);
             var ruleLineSignature = string.IsNullOrWhiteSpace(rule.ContentLineSignature)
                 ? string.Empty
@@ -2444,7 +2443,7 @@ namespace ScanReceiver.Services
                 // The dismissal is dropped once the dismissed window is gone or hidden, or a
                 // different window or different key is seen, so it can only ever block the popup
                 // it was made for.
-                if (!IsCachedProjectionWindowAlive(_dismissedSignatureWindowHandle)
+                if (!IsWindowAliveAndVisible(_dismissedSignatureWindowHandle)
                     || hwnd != _dismissedSignatureWindowHandle
                     || !string.Equals(key ?? string.Empty, _dismissedSignatureKey, StringComparison.Ordinal))
                 {
