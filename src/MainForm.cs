@@ -37,7 +37,7 @@ public class MainForm : Form
     /// Ids passed to RegisterHotKey; each must be unique for this window so WndProc can tell the
     /// gestures apart.
     /// </summary>
-    private const int HotkeyId = 0x5151;
+    private const int KeypadHotkeyId = 0x5151;
     private const int CouponHotkeyId = 0x5152;
     private const int CancelSignatureHotkeyId = 0x5153;
     /// <summary>
@@ -119,10 +119,10 @@ public class MainForm : Form
     /// Last parsed gestures, kept so they can be re-registered; the matching bool fields record
     /// whether RegisterHotKey actually succeeded, and only then is UnregisterHotKey called.
     /// </summary>
-    private GlobalHotKeyGesture _registeredHotkey;
+    private GlobalHotKeyGesture _keypadHotkey;
     private GlobalHotKeyGesture _couponReopenHotkey;
     private GlobalHotKeyGesture _cancelSignatureHotkey;
-    private bool _hotkeyRegistered;
+    private bool _keypadHotkeyRegistered;
     private bool _couponHotkeyRegistered;
     private bool _cancelSignatureHotkeyRegistered;
     /// <summary>
@@ -214,7 +214,7 @@ public class MainForm : Form
         _couponService.NoticePublished += (_, notice) =>
             _secondaryDisplayService.HandleCouponNotice(notice);
         // Pushes the loaded options into the services before anything is started.
-        ApplyCashierNoticeOptions();
+        ApplyServiceOptions();
         _trayService.Initialize(
             HandleTrayShowRequested,
             HandleTrayStartRequested,
@@ -236,7 +236,7 @@ public class MainForm : Form
         };
         _startupFailureSoundTimer.Tick += (_, _) => HandleStartupFailureSoundTimerTick();
         _exePath = Application.ExecutablePath;
-        _registeredHotkey = ParseHotKeyOrDefault(_config.KeyboardHotkey);
+        _keypadHotkey = ParseHotKeyOrDefault(_config.KeyboardHotkey);
         _couponReopenHotkey = ParseHotKeyOrDefault(_config.CouponReopenHotkey);
         _cancelSignatureHotkey = ParseHotKeyOrDefault(_config.CancelSignatureHotkey);
         _scanResultsVisible = _config.ShowScanResultsOnHome;
@@ -270,10 +270,10 @@ public class MainForm : Form
         // RegisterHotKey is bound to a window handle, and WinForms can recreate the handle (for
         // example when ShowInTaskbar changes), so hotkeys are registered on every handle creation,
         // silently, and released on every handle destruction.
-        HandleCreated += (_, _) => TryRegisterHotKey(false);
+        HandleCreated += (_, _) => TryRegisterHotKeys(false);
         HandleDestroyed += (_, _) =>
         {
-            UnregisterHotKey();
+            UnregisterKeypadHotKey();
             UnregisterCouponHotKey();
             UnregisterCancelSignatureHotKey();
             UnregisterManualCouponHotKeys();
@@ -338,7 +338,7 @@ public class MainForm : Form
             TryConfigureNetworkEnvironment(_config, false);
         }
 
-        ApplyCashierNoticeOptions();
+        ApplyServiceOptions();
         _startupFailureSoundTimer.Start();
         StartCashierNoticeServiceIfNeeded();
         StartServer();
@@ -368,7 +368,7 @@ public class MainForm : Form
         ApplyScanResultsVisibility();
         UpdateStatusLabel();
         RefreshRecentRecords();
-        ApplyCashierNoticeOptions();
+        ApplyServiceOptions();
     }
 
     /// <summary>
@@ -554,7 +554,7 @@ public class MainForm : Form
         using var form = new CouponCampaignForm(_couponService, _persistencePaths.CouponAssetDirectory);
         if (form.ShowDialog(this) == DialogResult.OK)
         {
-            TryRegisterHotKey(showError: true);
+            TryRegisterHotKeys(showError: true);
         }
     }
 
@@ -625,7 +625,7 @@ public class MainForm : Form
     /// </summary>
     private void StartCashierNoticeServiceIfNeeded()
     {
-        ApplyCashierNoticeOptions();
+        ApplyServiceOptions();
         if (_cashierNoticeService.IsHealthy)
         {
             return;
@@ -771,7 +771,7 @@ public class MainForm : Form
     /// construction, startup, every start attempt, RefreshUi and settings changes, so services must
     /// accept repeated identical updates.
     /// </summary>
-    private void ApplyCashierNoticeOptions()
+    private void ApplyServiceOptions()
     {
         // An empty logo name yields an empty path rather than the logo folder itself.
         var cashierLogoPath = string.IsNullOrWhiteSpace(_config.CashierLogoFileName)
@@ -929,7 +929,7 @@ public class MainForm : Form
 
         try
         {
-            UnregisterHotKey();
+            UnregisterKeypadHotKey();
             UnregisterCouponHotKey();
             UnregisterManualCouponHotKeys();
         }
@@ -1261,8 +1261,8 @@ public class MainForm : Form
             _logService.SetRetentionDays(_config.RecordRetentionDays);
             _scanResultsVisible = _config.ShowScanResultsOnHome;
             ApplyScanResultsVisibility();
-            ApplyCashierNoticeOptions();
-            TryRegisterHotKey(showError: true);
+            ApplyServiceOptions();
+            TryRegisterHotKeys(showError: true);
             UpdateStatusLabel();
             return;
         }
@@ -1285,7 +1285,7 @@ public class MainForm : Form
             _logService.SetRetentionDays(_config.RecordRetentionDays);
             _scanResultsVisible = _config.ShowScanResultsOnHome;
             ApplyScanResultsVisibility();
-            ApplyCashierNoticeOptions();
+            ApplyServiceOptions();
             BuildRuntimePipeline();
 
             // The new server is started if the old one was running, or at any time after startup
@@ -1297,7 +1297,7 @@ public class MainForm : Form
                 _recordsRefreshTimer.Start();
             }
 
-            TryRegisterHotKey(showError: true);
+            TryRegisterHotKeys(showError: true);
             UpdateStatusLabel();
         }
         catch (Exception exception)
@@ -1318,7 +1318,7 @@ public class MainForm : Form
             _processor = previousProcessor;
             _server = previousServer;
             CopyConfigValues(previousConfig, _config);
-            ApplyCashierNoticeOptions();
+            ApplyServiceOptions();
 
             Exception? restoreFailure = null;
             if (wasRunning)
@@ -1458,9 +1458,9 @@ public class MainForm : Form
     /// conflicting with themselves. Registration proceeds in the order keypad, coupon reopen,
     /// cancel signature, manual coupons, and the &amp;&amp; chain stops at the first failure.
     /// </summary>
-    private bool TryRegisterHotKey(bool showError)
+    private bool TryRegisterHotKeys(bool showError)
     {
-        UnregisterHotKey();
+        UnregisterKeypadHotKey();
         UnregisterCouponHotKey();
         UnregisterCancelSignatureHotKey();
         UnregisterManualCouponHotKeys();
@@ -1474,17 +1474,17 @@ public class MainForm : Form
                 && TryRegisterManualCouponHotKeys(showError);
         }
 
-        _registeredHotkey = ParseHotKeyOrDefault(_config.KeyboardHotkey);
-        if (_registeredHotkey.Key == Keys.None)
+        _keypadHotkey = ParseHotKeyOrDefault(_config.KeyboardHotkey);
+        if (_keypadHotkey.Key == Keys.None)
         {
             return TryRegisterCouponHotKey(showError)
                 && TryRegisterCancelSignatureHotKey(showError)
                 && TryRegisterManualCouponHotKeys(showError);
         }
 
-        if (NativeMethods.RegisterHotKey(Handle, HotkeyId, _registeredHotkey.Modifiers, (uint)_registeredHotkey.Key))
+        if (NativeMethods.RegisterHotKey(Handle, KeypadHotkeyId, _keypadHotkey.Modifiers, (uint)_keypadHotkey.Key))
         {
-            _hotkeyRegistered = true;
+            _keypadHotkeyRegistered = true;
             return TryRegisterCouponHotKey(showError)
                 && TryRegisterCancelSignatureHotKey(showError)
                 && TryRegisterManualCouponHotKeys(showError);
@@ -1615,15 +1615,15 @@ public class MainForm : Form
         return true;
     }
 
-    private void UnregisterHotKey()
+    private void UnregisterKeypadHotKey()
     {
-        if (!_hotkeyRegistered || !IsHandleCreated)
+        if (!_keypadHotkeyRegistered || !IsHandleCreated)
         {
             return;
         }
 
-        NativeMethods.UnregisterHotKey(Handle, HotkeyId);
-        _hotkeyRegistered = false;
+        NativeMethods.UnregisterHotKey(Handle, KeypadHotkeyId);
+        _keypadHotkeyRegistered = false;
     }
 
     private void UnregisterCouponHotKey()
@@ -1884,7 +1884,7 @@ public class MainForm : Form
     /// </summary>
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == WmHotkey && m.WParam.ToInt32() == HotkeyId)
+        if (m.Msg == WmHotkey && m.WParam.ToInt32() == KeypadHotkeyId)
         {
             _keypadCommandService.RequestOpen();
             _secondaryDisplayService.ToggleKeypad();
@@ -2221,7 +2221,7 @@ public class MainForm : Form
         // 
         AutoScaleDimensions = new SizeF(6F, 12F);
         AutoScaleMode = AutoScaleMode.Font;
-        ClientSize = new Size(780, 438);
+        ClientSize = DefaultMainClientSize;
         Controls.Add(pairingGroupBox);
         Controls.Add(recordsListBox);
         Controls.Add(recentLabel);
