@@ -35,7 +35,7 @@ namespace ScanReceiver
                 return created;
             }
 
-            bool repairedFromState = false;
+            bool needsSave = false;
             AppConfig raw;
             // Only JsonException is caught; a read error such as a locked or unreadable file
             // propagates to the caller.
@@ -48,7 +48,7 @@ namespace ScanReceiver
                 if (parsed is null)
                 {
                     raw = CreateDefault();
-                    repairedFromState = true;
+                    needsSave = true;
                 }
                 else
                 {
@@ -60,15 +60,15 @@ namespace ScanReceiver
                 // Falling back to defaults generates a new token in place of the one in the
                 // unreadable file.
                 raw = CreateDefault();
-                repairedFromState = true;
+                needsSave = true;
             }
 
             var normalized = CreateValidatedCopy(raw);
             // Any difference after validation forces a rewrite; for example, a file without
             // SignatureSaveDirectory loads it as empty, validation fills in the resolved default
             // path, and the file is saved with that path.
-            repairedFromState = repairedFromState || !AreEquivalent(raw, normalized);
-            if (repairedFromState)
+            needsSave = needsSave || !AreEquivalent(raw, normalized);
+            if (needsSave)
             {
                 Save(normalized);
             }
@@ -125,7 +125,7 @@ namespace ScanReceiver
             // MemberConsumptionConfirmOnly is ORed with
             // SecondaryDisplayConfirmConsumptionWithoutTouch: false and true give true, and once
             // saved it stays true after the touch option is switched off.
-            var validated = new AppConfig
+            return new AppConfig
             {
                 Port = NormalizePort(config.Port),
                 Token = string.IsNullOrWhiteSpace(config.Token) ? CreateToken() : config.Token,
@@ -167,7 +167,6 @@ namespace ScanReceiver
                 RecordRetentionDays = NormalizeRecordRetentionDays(config.RecordRetentionDays),
                 KeyboardHotkey = NormalizeKeyboardHotkey(config.KeyboardHotkey)
             };
-            return validated;
         }
 
         /// <summary>

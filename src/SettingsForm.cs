@@ -73,7 +73,7 @@ namespace ScanReceiver
         /// <summary>
         /// The controls from here down are created by field initializers rather than
         /// InitializeComponent. Their placement, text and parent are assigned at run time by
-        /// AddCashierNoticeSettings and AddSecondaryDisplayTab.
+        /// BuildSettingsLayout and AddSecondaryDisplayTab.
         /// </summary>
         private readonly CheckBox _enableCashierNoticeCheckBox = new CheckBox();
         private readonly CheckBox _enableMemberSignatureCheckBox = new CheckBox();
@@ -118,7 +118,7 @@ namespace ScanReceiver
 
         /// <summary>
         /// Every step here depends on the one before it. InitializeComponent creates the designer
-        /// fields that AddCashierNoticeSettings moves. BindOptions fills the lists that LoadConfig
+        /// fields that BuildSettingsLayout moves. BindOptions fills the lists that LoadConfig
         /// selects from. _hosts must be set before LoadConfig because LoadConfig ends by building
         /// the command preview from it.
         /// </summary>
@@ -142,7 +142,7 @@ namespace ScanReceiver
             // This rearranges the designer layout and builds the extra controls and tabs. Controls
             // created here, such as the volume NumericUpDown with its 1–100 range, must exist
             // before LoadConfig assigns their values.
-            AddCashierNoticeSettings();
+            BuildSettingsLayout();
             BindOptions();
             // The handlers below are attached only after loading. Filling the text boxes therefore
             // does not trigger preview refreshes or hotkey capture, and LoadConfig refreshes the
@@ -838,7 +838,7 @@ namespace ScanReceiver
         /// the scrolling panel. That move must come last, because it reads each control's Bottom
         /// from these coordinates.
         /// </summary>
-        private void AddCashierNoticeSettings()
+        private void BuildSettingsLayout()
         {
             MinimumSize = new Size(760, 620);
             AutoScroll = false;
@@ -1237,7 +1237,7 @@ namespace ScanReceiver
 
         /// <summary>
         /// Numbers every first-tab control from 0 upward in the order it appears. This overrides
-        /// the TabIndex values set earlier in the designer code and in AddCashierNoticeSettings.
+        /// the TabIndex values set earlier in the designer code and in BuildSettingsLayout.
         /// Inserting a control means adding a line at its position here.
         /// </summary>
         private void ApplySettingsTabOrder()
@@ -1449,7 +1449,7 @@ namespace ScanReceiver
         /// <summary>
         /// Creates the designer controls with their first layout and wires the button click
         /// handlers. AcceptButton and CancelButton make Enter and Escape act as Save and Cancel.
-        /// Many of these positions and sizes are later overwritten by AddCashierNoticeSettings, and
+        /// Many of these positions and sizes are later overwritten by BuildSettingsLayout, and
         /// the labels exist only as locals, so they can be reached later only by Name.
         /// </summary>
         private void InitializeComponent()
