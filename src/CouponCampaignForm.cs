@@ -47,7 +47,7 @@ public sealed class CouponCampaignForm : Form
     private CouponCampaign? _current;
     /// <summary>
     /// Set while the code changes the list selection or fills the editor, so the selection handlers
-    /// return early instead of previewing or reloading.
+    /// return early instead of showing the hint or reloading.
     /// </summary>
     private bool _loadingCampaign;
     /// <summary>
@@ -193,7 +193,7 @@ public sealed class CouponCampaignForm : Form
             DialogResult = DialogResult.Cancel;
             Close();
         };
-        _campaignListBox.SelectedIndexChanged += (_, _) => PreviewSelectedCampaign();
+        _campaignListBox.SelectedIndexChanged += (_, _) => ShowSelectionHint();
         _campaignListBox.DoubleClick += (_, _) => LoadSelectedCampaignFromList();
         _campaignListBox.KeyDown += CampaignListBox_KeyDown;
 
@@ -521,7 +521,7 @@ public sealed class CouponCampaignForm : Form
             _campaignListBox.SelectedIndex = 0;
             _loadingCampaign = false;
             _current = null;
-            PreviewSelectedCampaign();
+            ShowSelectionHint();
             return;
         }
 
@@ -538,7 +538,7 @@ public sealed class CouponCampaignForm : Form
     /// Moving the selection only updates the status hint; loading waits for Enter or a
     /// double-click, so browsing the list never replaces what the editor shows.
     /// </summary>
-    private void PreviewSelectedCampaign()
+    private void ShowSelectionHint()
     {
         if (_loadingCampaign)
         {

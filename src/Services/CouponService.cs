@@ -444,13 +444,13 @@ public sealed class CouponService
     {
         // A group-buy campaign matches only group-buy notices, and every other campaign matches
         // only payment notices.
-        var groupBuyCampaign = string.Equals(campaign.DispatchMode, "groupbuy", StringComparison.OrdinalIgnoreCase);
-        if (groupBuyCampaign != isGroupBuyNotice)
+        var isGroupBuyCampaign = string.Equals(campaign.DispatchMode, "groupbuy", StringComparison.OrdinalIgnoreCase);
+        if (isGroupBuyCampaign != isGroupBuyNotice)
         {
             return false;
         }
 
-        if (!groupBuyCampaign && !MatchesAmount(campaign, amount))
+        if (!isGroupBuyCampaign && !MatchesAmount(campaign, amount))
         {
             return false;
         }
