@@ -32,7 +32,7 @@ namespace ScanReceiver
         private const int LandscapeWidth = 1280;
         private const int LandscapeHeight = 720;
         private const int QrSize = 260;
-        private const int ResizeHandleSize = 12;
+        private const int HandleSize = 12;
         /// <summary>
         /// Uploaded images are copied into this folder, and every image is later read back from it
         /// by bare file name.
@@ -191,7 +191,7 @@ namespace ScanReceiver
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 58f));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
-            var doorImageRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, TabStop = false };
+            var orientationRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, TabStop = false };
             _portraitRadioButton.Text = "纵向画布 720 x 1280";
             _landscapeRadioButton.Text = "横向画布 1280 x 720";
             _portraitRadioButton.AccessibleName = "纵向画布";
@@ -212,9 +212,9 @@ namespace ScanReceiver
             // ChangeCanvasOrientation returns at once when the canvas already has that size.
             _portraitRadioButton.CheckedChanged += (_, __) => ChangeCanvasOrientation(false);
             _landscapeRadioButton.CheckedChanged += (_, __) => ChangeCanvasOrientation(true);
-            doorImageRow.Controls.Add(_portraitRadioButton);
-            doorImageRow.Controls.Add(_landscapeRadioButton);
-            layout.Controls.Add(doorImageRow, 0, 0);
+            orientationRow.Controls.Add(_portraitRadioButton);
+            orientationRow.Controls.Add(_landscapeRadioButton);
+            layout.Controls.Add(orientationRow, 0, 0);
 
             _layerListBox.Dock = DockStyle.Fill;
             _layerListBox.AccessibleName = "图层";
@@ -633,7 +633,7 @@ namespace ScanReceiver
         /// </summary>
         private static void FillHandle(Graphics graphics, PointF center, Brush brush)
         {
-            graphics.FillRectangle(brush, center.X - 6, center.Y - 6, 12, 12);
+            graphics.FillRectangle(brush, center.X - 6, center.Y - 6, HandleSize, HandleSize);
         }
 
         /// <summary>
@@ -834,7 +834,7 @@ namespace ScanReceiver
         /// </summary>
         private static Rectangle GetResizeHandle(Rectangle bounds)
         {
-            return new Rectangle(bounds.Right - ResizeHandleSize, bounds.Bottom - ResizeHandleSize, ResizeHandleSize, ResizeHandleSize);
+            return new Rectangle(bounds.Right - HandleSize, bounds.Bottom - HandleSize, HandleSize, HandleSize);
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace ScanReceiver
         /// </summary>
         private static Rectangle GetRotateHandle(Rectangle bounds)
         {
-            return new Rectangle(bounds.Left + (bounds.Width / 2) - 6, bounds.Bottom - 6, ResizeHandleSize, ResizeHandleSize);
+            return new Rectangle(bounds.Left + (bounds.Width / 2) - 6, bounds.Bottom - 6, HandleSize, HandleSize);
         }
 
         /// <summary>
@@ -850,7 +850,7 @@ namespace ScanReceiver
         /// </summary>
         private static Rectangle GetLetterSpacingHandle(Rectangle bounds)
         {
-            return new Rectangle(bounds.Right - 6, bounds.Top + (bounds.Height / 2) - 6, ResizeHandleSize, ResizeHandleSize);
+            return new Rectangle(bounds.Right - 6, bounds.Top + (bounds.Height / 2) - 6, HandleSize, HandleSize);
         }
 
         /// <summary>
@@ -1042,7 +1042,7 @@ namespace ScanReceiver
                 X = 48,
                 Y = 48 + ((_layers.Count * 36) % 240),
                 FontSize = 32,
-                Width = QrSize,
+                Width = 260,
                 Height = 64,
                 Rotation = 0,
                 LetterSpacing = 0,
