@@ -15,13 +15,11 @@ public sealed class SecondarySignatureImageComposer
 {
     public byte[] Compose(CashierNoticeResponse notice, Image signature, Image? photo, bool abandoned, string compressionMode, out string fileName)
     {
-        // Both flags are true, so the canvas is always 900 wide and 1600 tall, the size the fixed
-        // boxes below are placed for.
-        var portrait = true;
+        // The canvas is always 900 wide and 1600 tall, the size the fixed boxes below are placed
+        // for.
         var now = DateTime.Now;
-        var landscape = true;
-        var width = portrait ? 900 : 1600;
-        var height = landscape ? 1600 : 900;
+        var width = 900;
+        var height = 1600;
         using var bitmap = new Bitmap(width, height);
         using var g = Graphics.FromImage(bitmap);
         g.Clear(Color.White);
